@@ -143,6 +143,7 @@ namespace Library.Core.DB
                     // binding follows the order of addition. The type comes from
                     // library_db.Get_DB_Type applied to the value's string form.
                     System.Data.OleDb.OleDbParameter dbParam = new System.Data.OleDb.OleDbParameter(param.ParameterName, library_db.Get_DB_Type(param.Value.ToString()));
+                    dbParam.Value = param.Value;
                     ((System.Data.OleDb.OleDbCommand)_dbcommand).Parameters.Add(dbParam);
 
                     ret = ((System.Data.OleDb.OleDbCommand)_dbcommand).ExecuteNonQuery();
@@ -198,6 +199,7 @@ namespace Library.Core.DB
                     for (int i = 0; i < param.Length; i++)
                     {
                         System.Data.OleDb.OleDbParameter dbParam = new System.Data.OleDb.OleDbParameter(param[i].ParameterName, library_db.Get_DB_Type(param[i].Value.ToString()));
+                        dbParam.Value = param[i].Value;
                         ((System.Data.OleDb.OleDbCommand)_dbcommand).Parameters.Add(dbParam);
                     }
                     ret = ((System.Data.OleDb.OleDbCommand)_dbcommand).ExecuteNonQuery();
