@@ -13,7 +13,6 @@ SQL Server: login is accepted without checking, there is no TLS, and no result r
 Usage: python3 tds_server.py PORT [SQLITE_FILE]   (listens on 127.0.0.1; default file: a new temp file)
 """
 import datetime
-import os
 import re
 import socketserver
 import sqlite3
