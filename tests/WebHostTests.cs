@@ -118,6 +118,10 @@ namespace Library.Core.Tests
 
                 library_DataCache.Reset();
                 Assert.Null(library_DataCache.GetCache("menu"));
+
+                library_DataCache.SetCache_ReLoad("news", "today", 0.01);
+                Thread.Sleep(1500);
+                Assert.Null(library_DataCache.GetCache("news"));
             });
         }
 

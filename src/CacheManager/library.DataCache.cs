@@ -71,8 +71,8 @@ namespace Library.Core.CacheManager
         public static void SetCache_ReLoad(string key, object val, double time)
         {
             System.Web.Caching.Cache c = HttpContext.Current.Cache;
-            // Expires 10 minutes after insertion, with no sliding renewal.
-            c.Insert(key, val, null, DateTime.Now.AddMinutes(10), TimeSpan.Zero);
+            // Expires the given number of minutes after insertion, with no sliding renewal.
+            c.Insert(key, val, null, DateTime.Now.AddMinutes(time), TimeSpan.Zero);
         }
     }
 }
