@@ -15,9 +15,9 @@ namespace Library.Core.Utilities
     {
         private const Int16 _MaxSameRequestPerSecond = 110;
         /// <summary>
-        /// Used as Timer.Interval, which is in milliseconds, so a tick is 1000 ms.
+        /// The decay timer's Timer.Interval: one tick a second.
         /// </summary>
-        private const Int16 _ExpireTimeInSecond = 1000;
+        private const Int16 _ExpireTimeInMilliseconds = 1000;
         private const Int16 _AllowTimeInDay = 5;
 
         //**** IHttpModule***
@@ -50,27 +50,27 @@ namespace Library.Core.Utilities
             // here, so a blocked request is never counted.
             if (_cache[ip] != null)
             {
-                StringBuilder tump = new StringBuilder();
-                tump.Append("<div style=\"background-color:#ffffcc;");
-                tump.Append(" margin-top:50px;");
-                tump.Append(" padding-top:15px;");
-                tump.Append(" padding-bottom:15px;");
-                tump.Append(" padding-left:15px;");
-                tump.Append(" padding-right:15px; ");
-                tump.Append(" border-style:solid;");
-                tump.Append(" border-color:Black;");
-                tump.Append(" border-width:1px;");
-                tump.Append(" text-align: center;");
-                tump.Append(" color: red;");
-                tump.Append(" font-size:larger");
-                tump.Append("\">");
-                tump.Append("Hệ thống phát hiện DoS");
-                tump.Append("<BR>");
-                tump.Append(HttpContext.Current.Request.UserHostAddress);
-                tump.Append("<br/>Phần mềm chống hack được phát triển bởi Nguyễn Văn Minh - 0900 000 000 - YM; example_dev");
-                tump.Append("</div>");
+                StringBuilder blockPage = new StringBuilder();
+                blockPage.Append("<div style=\"background-color:#ffffcc;");
+                blockPage.Append(" margin-top:50px;");
+                blockPage.Append(" padding-top:15px;");
+                blockPage.Append(" padding-bottom:15px;");
+                blockPage.Append(" padding-left:15px;");
+                blockPage.Append(" padding-right:15px; ");
+                blockPage.Append(" border-style:solid;");
+                blockPage.Append(" border-color:Black;");
+                blockPage.Append(" border-width:1px;");
+                blockPage.Append(" text-align: center;");
+                blockPage.Append(" color: red;");
+                blockPage.Append(" font-size:larger");
+                blockPage.Append("\">");
+                blockPage.Append("Hệ thống phát hiện DoS");
+                blockPage.Append("<BR>");
+                blockPage.Append(HttpContext.Current.Request.UserHostAddress);
+                blockPage.Append("<br/>Phần mềm chống hack được phát triển bởi Nguyễn Văn Minh - 0900 000 000 - YM; example_dev");
+                blockPage.Append("</div>");
                 HttpContext.Current.Response.StatusCode = 403;
-                HttpContext.Current.Response.Write(tump.ToString());
+                HttpContext.Current.Response.Write(blockPage.ToString());
                 HttpContext.Current.Response.End();
             }
             InsertRequestToList(ip);
@@ -112,14 +112,14 @@ namespace Library.Core.Utilities
         }
         private static Timer CreateAndStartTimer()
         {
-            Timer t = CreateAndStartTimer(_ExpireTimeInSecond);
+            Timer t = CreateAndStartTimer(_ExpireTimeInMilliseconds);
             t.Elapsed += new ElapsedEventHandler(RemoveFromListIfExpire);
             return t;
         }
-        private static Timer CreateAndStartTimer(Int32 ExpiredTimeInSecond)
+        private static Timer CreateAndStartTimer(Int32 ExpiredTimeInMilliseconds)
         {
             Timer t1 = new Timer();
-            t1.Interval = ExpiredTimeInSecond;
+            t1.Interval = ExpiredTimeInMilliseconds;
             t1.Start();
             return t1;
         }
