@@ -15,7 +15,7 @@ namespace Library.Core.DB
     /// </summary>
     public class library_Trans
     {
-        //	‬@   Declaration   ‬
+        //	@   Declaration
         object _connection;
         /// <summary>
         /// These fields are typed as object so one class can hold either the OleDb or the SqlClient
@@ -40,7 +40,7 @@ namespace Library.Core.DB
             _dbplatform = library_db.db_platform;
         }
 
-        //	‬@   建構子   ‬
+        //	@   建構子
         public library_Trans()
         {
             GetConnection();
@@ -87,7 +87,7 @@ namespace Library.Core.DB
             }
         }
 
-        #region  查詢動作   ‬
+        #region  查詢動作
 
         /// <summary>
         /// 無參數的查詢指令
@@ -234,7 +234,7 @@ namespace Library.Core.DB
 
         #endregion
 
-        #region  交易動作   ‬
+        #region  交易動作
         /// <summary>
         /// 交易提交
         /// </summary>
@@ -271,7 +271,7 @@ namespace Library.Core.DB
         }
         #endregion
 
-        #region  資源釋放   ‬
+        #region  資源釋放
         /// <summary>
         /// 關閉連線
         /// </summary>
