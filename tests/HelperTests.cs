@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Library.Core.Tests
 {
-    public class PlainJobTests
+    public class HelperTests
     {
         [Fact]
         public void TableHelpersBindTextAndValueColumnsAndNullTableBindsNothing()
